@@ -19,8 +19,15 @@ namespace ONE.Belterix
 
         private USBHIDProtocol protocol;
 
+        /// <summary>
+        /// Traces the VID, PID and version of every USB HID device found.
+        /// </summary>
         public void ListDevices()
         {
+            foreach (OneUSBImport.USBHIDDeviceInfo info in USBHIDStream.GetAllDevices())
+            {
+                TraceMessagePrivate(TraceType.Comment, string.Format("VID: 0x{0:X4}, PID: 0x{1:X4}, Version: 0x{2:X4}", info.VID, info.PID, info.version));
+            }
         }
 
         /// <summary>

@@ -540,12 +540,11 @@ namespace ONE.OneProtocol
         }
 
         /// <summary>
-        /// Exact match: READ combined with any other flag, e.g. STORED, does not count as
-        /// read-only.
+        /// READ without WRITE; other flags, e.g. STORED, do not matter.
         /// </summary>
         public bool IsReadOnly()
         {
-            return Flags == AccessFlags.READ;
+            return (Flags & AccessFlags.RW_MASK) == AccessFlags.READ;
         }
 
         public bool IsVolatile()
@@ -554,11 +553,11 @@ namespace ONE.OneProtocol
         }
 
         /// <summary>
-        /// True exactly when neither READ nor WRITE is set. STORED is not consulted.
+        /// True when STORED is set, i.e. the value is kept in the device.
         /// </summary>
         public bool IsPersistent()
         {
-            return (Flags & AccessFlags.RW_MASK) == 0;
+            return (Flags & AccessFlags.STORED) == AccessFlags.STORED;
         }
 
         /// <summary>

@@ -218,7 +218,7 @@ namespace ONE.USB
         public string GetDeviceStatus()
         {
             string str = this.ToString() + "\n";
-            str += "HID report size: " + (rxBuffer.Length - 1).ToString() + "\n";
+            str += "HID report size: " + REPORT_LENGTH.ToString() + "\n";
             str += "Received HID report count: " + ReceivedHIDReportCount.ToString() + "\n";
             str += "Received payload byte count: " + ReceivedByteCount.ToString();
             // The guard avoids dividing by zero. 130 bytes over 3 reports prints 43.3.

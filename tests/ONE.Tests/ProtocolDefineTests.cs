@@ -84,5 +84,21 @@ namespace ONE.Tests
             Assert.Equal("W", WithFlags(Descriptor.AccessFlags.WRITE | Descriptor.AccessFlags.EXTRA_TIMEOUT).Access);
             Assert.Equal("", WithFlags(0).Access);
         }
+
+        [Theory]
+        [InlineData(Descriptor.AccessFlags.READ, true, false, false)]
+        [InlineData(Descriptor.AccessFlags.READ | Descriptor.AccessFlags.STORED, true, true, false)]
+        [InlineData(Descriptor.AccessFlags.READ | Descriptor.AccessFlags.WRITE | Descriptor.AccessFlags.STORED, false, true, false)]
+        [InlineData(Descriptor.AccessFlags.VOLATILE, false, false, true)]
+        public void FlagsGiveReadOnlyPersistentAndVolatile(Descriptor.AccessFlags flags, bool readOnly, bool persistent, bool isVolatile)
+        {
+            Descriptor desc = WithFlags(flags);
+
+            Assert.Equal(readOnly, desc.IsReadOnly());
+            Assert.Equal(persistent, desc.IsPersistent());
+            Assert.Equal(persistent ? "X" : "", desc.Persistent);
+            Assert.Equal(isVolatile, desc.IsVolatile());
+            Assert.Equal(isVolatile ? "X" : "", desc.Volatile);
+        }
     }
 }
