@@ -421,7 +421,9 @@ namespace ONE.OneProtocol
             TraceMessagePrivate("Test Command Ping...");
             try
             {
-                Ping(true);
+                if (!Ping(true))
+                    throw new ResponseOutOfExpectException("Ping failed.");
+                TraceMessagePrivate("Test Command Ok...");
             }
             catch (ResponseOutOfExpectException e)
             {
@@ -429,12 +431,10 @@ namespace ONE.OneProtocol
 
                 if (TestStopOnError)
                 {
-                    // Rethrowing with "throw e" resets the stack trace. When TestStopOnError is
-                    // false, the "Ok" message is still traced after a failure.
+                    // Rethrowing with "throw e" resets the stack trace.
                     throw e;
                 }
             }
-            TraceMessagePrivate("Test Command Ok...");
         }
 
         public void ValidateReadDescriptor()
@@ -575,6 +575,21 @@ namespace ONE.OneProtocol
 
                     continue;
                 }
+
+                // READ LAST ACK
+                try
+                {
+                    CheckResponse();
+                }
+                catch (Exception ex)
+                {
+                    TraceMessagePrivate(string.Format("Test command read descriptor:{0} check last ACK failed.", index));
+
+                    if (TestStopOnError == true)
+                        throw ex;
+
+                    continue;
+                }
                 TraceMessagePrivate(string.Format("Test Command Read Descriptor {0} Ok.", index));
             }
         }
@@ -672,6 +687,20 @@ namespace ONE.OneProtocol
                     collindex++;
                 }
 
+                try
+                {
+                    CheckResponse();
+                }
+                catch (Exception ex)
+                {
+                    TraceMessagePrivate(string.Format("Test command read data {0} check last ACK failed.", desc.Index));
+
+                    if (TestStopOnError == true)
+                        throw ex;
+
+                    continue;
+                }
+
                 TraceMessagePrivate(string.Format("Test command read data {0} Ok.", desc.Index));
             }
         }
@@ -723,11 +752,7 @@ namespace ONE.OneProtocol
                 SendCommand(Commands.WRITE, desc.Index);
                 CheckResponse();
                 
-                // to get do not send data size to device, remove last element containing length information
                 List<byte> bytelist = desc.ToByteArray();
-                // Assumes ToByteArray returns at least one byte, since RemoveAt(-1) throws on an
-                // empty list.
-                bytelist.RemoveAt(bytelist.Count-1);
                 byte[] bytearray = null;
                 bytearray = new byte[bytelist.Count];
                 bytelist.CopyTo(bytearray);
@@ -737,7 +762,29 @@ namespace ONE.OneProtocol
             }
         }
         public void ValidateReadDataIndex()
-        {}
+        {
+            TraceMessagePrivate("Test Command Read Data Index...");
+
+            foreach (Descriptor desc in Descriptors())
+            {
+                try
+                {
+                    foreach (BlockCollection coll in desc)
+                        ReadDataIndexed(desc, coll.Index);
+                }
+                catch (Exception ex)
+                {
+                    TraceMessagePrivate(string.Format("Test command read data index {0} failed.", desc.Index));
+
+                    if (TestStopOnError == true)
+                        throw ex;
+
+                    continue;
+                }
+
+                TraceMessagePrivate(string.Format("Test command read data index {0} Ok.", desc.Index));
+            }
+        }
         #endregion
         #region Non-Inheritable Interface
         private bool testStopOnError = false;
