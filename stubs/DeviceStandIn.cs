@@ -235,7 +235,9 @@ namespace ONE.Stubs
                     int size = SizeOf(entry.Pattern[i]);
                     if (size > 0)
                     {
-                        position = position + size * entry.Pattern[i + 1] > message.Length ? -1 : position + size * entry.Pattern[i + 1];
+                        position += size * entry.Pattern[i + 1];
+                        if (position > message.Length)
+                            position = -1;
                     }
                     else
                     {
