@@ -268,8 +268,8 @@ namespace ONE.OneProtocol
                 }
                 else if (b == 0 || (maximum == result.Length))
                 {
-                    this.TraceMessagePrivate(TraceType.Comment, "Stream.ReadString(): successfullt read '" + result + "'");
                     result = UTF8.GetString(bytes.ToArray());
+                    this.TraceMessagePrivate(TraceType.Comment, "Stream.ReadString(): successfullt read '" + result + "'");
                     break;
                 }
                 else

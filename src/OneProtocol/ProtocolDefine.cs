@@ -246,12 +246,12 @@ namespace ONE.OneProtocol
 
         #region ReadDescriptorData(OneProtocol protocol)
         /// <summary>
-        /// Reads DataLength elements one at a time, each Marshal.SizeOf(BlockType) bytes,
-        /// overwriting slots from index 0.
+        /// Reads DataLength elements one at a time, each Marshal.SizeOf(BlockType) bytes except
+        /// a BOOL, which is the one byte ToByteArray writes, overwriting slots from index 0.
         /// </summary>
         public virtual void ReadDescriptorData(OneProtocol protocol)
         {
-            int typelength = Marshal.SizeOf(BlockType);
+            int typelength = BlockType == typeof(System.Boolean) ? 1 : Marshal.SizeOf(BlockType);
             int index = 0;
             // A TimeoutException from the stream is rethrown as ProtocolTimeoutException. Building
             // its message reads Collection and Owner, so both must be set or a
@@ -270,6 +270,8 @@ namespace ONE.OneProtocol
                             this[index] = (sbyte)bytedata[0];
                         else if (BlockType == typeof(System.Byte))
                             this[index] = bytedata[0];
+                        else if (BlockType == typeof(System.Boolean))
+                            this[index] = bytedata[0] != 0;
                     }
                     else
                     {

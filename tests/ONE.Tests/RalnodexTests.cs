@@ -21,6 +21,14 @@ namespace ONE.Tests
             return device;
         }
 
+        private static OneProtocolDevice Filled(DeviceStandIn.Entry entry)
+        {
+            OneProtocolDevice device = new OneProtocolDevice();
+            device.Stream = new DeviceStandIn(entry);
+            device.FillDescriptors();
+            return device;
+        }
+
         [Fact]
         public void EstablishHandshakeSucceeds()
         {
@@ -119,10 +127,8 @@ namespace ONE.Tests
         [Fact]
         public void IndexedReadAndWriteTouchOnlyTheirCollection()
         {
-            OneProtocolDevice device = new OneProtocolDevice();
-            device.Stream = new DeviceStandIn(new DeviceStandIn.Entry("pair", "Two values", Descriptor.AccessFlags.READ | Descriptor.AccessFlags.WRITE, 2,
+            OneProtocolDevice device = Filled(new DeviceStandIn.Entry("pair", "Two values", Descriptor.AccessFlags.READ | Descriptor.AccessFlags.WRITE, 2,
                 (byte)DescriptorBlock.DataTypes.UINT16, 2, (byte)DescriptorBlock.DataTypes.STRING, 8));
-            device.FillDescriptors();
             Descriptor pair = device.FindDescriptorByName("pair");
             pair[1][0][0] = (UInt16)7;
             pair[1][0][1] = (UInt16)8;
@@ -142,6 +148,27 @@ namespace ONE.Tests
             Assert.Equal((UInt16)7, pair[1][0][0]);
             Assert.Equal((UInt16)8, pair[1][0][1]);
             Assert.Equal("seven", pair[1][1][0]);
+        }
+
+        [Fact]
+        public void BoolElementsWrittenAreReadBackOneByteEach()
+        {
+            OneProtocolDevice device = Filled(new DeviceStandIn.Entry("flags", "Two switches and a level", Descriptor.AccessFlags.READ | Descriptor.AccessFlags.WRITE, 1,
+                (byte)DescriptorBlock.DataTypes.BOOL, 2, (byte)DescriptorBlock.DataTypes.UINT8, 1));
+            Descriptor flags = device.FindDescriptorByName("flags");
+            flags[0][0][0] = true;
+            flags[0][0][1] = false;
+            flags[0][1][0] = (byte)7;
+
+            device.WriteData(flags);
+            flags[0][0][0] = false;
+            flags[0][0][1] = true;
+            flags[0][1][0] = (byte)0;
+            device.ReadData(flags);
+
+            Assert.Equal(true, flags[0][0][0]);
+            Assert.Equal(false, flags[0][0][1]);
+            Assert.Equal((byte)7, flags[0][1][0]);
         }
 
         [Fact]
@@ -168,6 +195,18 @@ namespace ONE.Tests
             DateTime.Parse(sent.Substring(0, sent.Length - ": WriteBytes: 70".Length));
             Assert.Contains(lines, line => line.EndsWith(": ReadByte: 31"));
             Assert.Contains(lines, line => line.EndsWith(": Comment: Ping ok"));
+        }
+
+        [Fact]
+        public void ReadStringTracesTheStringRead()
+        {
+            RalnodexProtocol device = Filled();
+            List<string> lines = new List<string>();
+            device.Trace += (type, message) => lines.Add(message);
+
+            Assert.Equal("1.2.0", device.GetHostFirmwareVersion());
+
+            Assert.Contains(lines, line => line.EndsWith(": Comment: Stream.ReadString(): successfullt read '1.2.0'"));
         }
     }
 }
