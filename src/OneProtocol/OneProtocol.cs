@@ -163,8 +163,9 @@ namespace ONE.OneProtocol
 
         /// <summary>
         /// Returns the next byte as read. If the stream is disposed, the failure is traced and 0 is
-        /// returned instead of throwing. TimeoutException from the stream is not caught here, so
-        /// callers map it to ProtocolTimeoutException.
+        /// returned instead of throwing. End of data (-1, as the device stream returns once its read
+        /// timeout has passed) throws TimeoutException; that and TimeoutException from the stream
+        /// are not caught here, so callers map them to ProtocolTimeoutException.
         /// </summary>
         public virtual byte ReadByte()
         {
@@ -174,7 +175,10 @@ namespace ONE.OneProtocol
 
             try
             {
-                result = (byte)this.Stream.ReadByte();
+                int b = this.Stream.ReadByte();
+                if (b == -1)
+                    throw new TimeoutException("OneProtocol.ReadByte(): Stream.ReadByte returned -1");
+                result = (byte)b;
                 this.TraceMessagePrivate(TraceType.ReadByte, BitConverter.ToString(new byte[] { result }));
             }
             catch (ObjectDisposedException)
@@ -185,8 +189,8 @@ namespace ONE.OneProtocol
         } // eo ReadByte
 
         /// <summary>
-        /// Reads exactly count bytes. End of stream (-1) throws rather than returning a short
-        /// array, so the result length always equals count.
+        /// Reads exactly count bytes. End of stream (-1) throws TimeoutException, as in ReadByte,
+        /// rather than returning a short array, so the result length always equals count.
         /// </summary>
         public virtual byte[] ReadBytes(int count)
         {
@@ -200,7 +204,7 @@ namespace ONE.OneProtocol
                 {
                     int b = this.Stream.ReadByte();
                     if (b == -1)
-                        throw new Exception(string.Format("OneProtocol.ReadBytes(): Stream.ReadByte returned -1"));
+                        throw new TimeoutException(string.Format("OneProtocol.ReadBytes(): Stream.ReadByte returned -1"));
                     result[i] = Convert.ToByte(b);
                 }
             }
@@ -209,7 +213,7 @@ namespace ONE.OneProtocol
                 this.TraceMessagePrivate(TraceType.ReadBytes, "OneProtocol.ReadBytes(): Fail (Object disposed)");
             }
 
-            if (count != result.Length)
+            if (count == result.Length)
                 this.TraceMessagePrivate(TraceType.ReadBytes, BitConverter.ToString(result));
 
             return result;
@@ -249,7 +253,8 @@ namespace ONE.OneProtocol
 
         /// <summary>
         /// Reads bytes up to a 0 terminator, which is consumed and not included, then decodes them
-        /// as UTF-8 so multi-byte characters survive.
+        /// as UTF-8 so multi-byte characters survive. At most maximum bytes are kept; the byte read
+        /// after them is consumed in the terminator's place.
         /// </summary>
         public string ReadString(int maximum = 255)
         {
@@ -266,7 +271,7 @@ namespace ONE.OneProtocol
                     result = UTF8.GetString(bytes.ToArray());
                     break;
                 }
-                else if (b == 0 || (maximum == result.Length))
+                else if (b == 0 || (maximum == bytes.Count))
                 {
                     result = UTF8.GetString(bytes.ToArray());
                     this.TraceMessagePrivate(TraceType.Comment, "Stream.ReadString(): successfullt read '" + result + "'");
@@ -548,8 +553,18 @@ namespace ONE.OneProtocol
         {
             if ( this.UseBufferedData )
                 return;
+            if (this.Stream == null)
+                throw new DeviceNotOpenException();
+
             lock (this) 
             {
+                int oldReadTimeout = this.Stream.ReadTimeout;
+
+                if ((descriptor.Flags & Descriptor.AccessFlags.EXTRA_TIMEOUT) == Descriptor.AccessFlags.EXTRA_TIMEOUT)
+                {
+                    this.Stream.ReadTimeout = this.ExtraTimeout;
+                }
+
                 try
                 {
                     this.SendCommand(OneProtocol.Commands.READ_INDEXED_DATA, descriptor.Index, dataIndex);
@@ -571,6 +586,13 @@ namespace ONE.OneProtocol
                     // exception type for both kinds of failure.
                     string errorinfo = string.Format("Call Method ReadDataIndexed:descriptor index:{0},throw ResponseOutOfExpectException:{1}.", descriptor.Index, Response);
                     throw new ProtocolTimeoutException(errorinfo);
+                }
+                finally
+                {
+                    if ((descriptor.Flags & Descriptor.AccessFlags.EXTRA_TIMEOUT) == Descriptor.AccessFlags.EXTRA_TIMEOUT)
+                    {
+                        this.Stream.ReadTimeout = oldReadTimeout;
+                    }
                 }
             }
     

@@ -23,6 +23,7 @@ namespace ONE.OneProtocol
         private int handhakeRetryCount;
         private int handhakeRetryDelay;
         private Dictionary<string, Descriptor> descriptorMap;
+        private bool autoHandshake;
 
         public bool Handshaked
         {
@@ -92,6 +93,7 @@ namespace ONE.OneProtocol
             }
             set
             {
+                autoHandshake = value;
                 handshakeTimer.Enabled = value; 
             }
         }
@@ -105,8 +107,8 @@ namespace ONE.OneProtocol
             Handshaked = false;
 
             // The timer is one-shot (AutoReset false) and HandshakeTimerElapsed restarts it in its
-            // finally block, so a slow ping never overlaps the next tick; the next ping starts
-            // 2000 ms after the previous one finished.
+            // finally block while AutoHandshake is on, so a slow ping never overlaps the next tick;
+            // the next ping starts 2000 ms after the previous one finished.
             handshakeTimer.Interval = 2000;
             handshakeTimer.AutoReset = false;
             handshakeTimer.Elapsed += new ElapsedEventHandler(HandshakeTimerElapsed);
@@ -199,11 +201,14 @@ namespace ONE.OneProtocol
         /// <returns>Device descriptor specified by name.</returns>
         public Descriptor FindDescriptorByName(string name)
         {
-            // Not locked, unlike FillDescriptors and Descriptors.
-            if (DescriptorMap.ContainsKey(name))
-                return DescriptorMap[name];
-            else
-                throw new DescriptorNameNotFoundException(string.Format("Descriptor '{0}' was not found.", name));
+            // Locked like FillDescriptors and Descriptors, so a lookup waits for a refill to end.
+            lock (this)
+            {
+                if (DescriptorMap.ContainsKey(name))
+                    return DescriptorMap[name];
+                else
+                    throw new DescriptorNameNotFoundException(string.Format("Descriptor '{0}' was not found.", name));
+            }
         }
 
         /// <summary>
@@ -382,9 +387,9 @@ namespace ONE.OneProtocol
             finally
             {
                 System.Diagnostics.Debug.WriteLine("OneProtocolDevice.HandshakeTimerElapsed restarting timer");
-                // Restarted unconditionally, which also re-enables the timer if AutoHandshake was
-                // switched off during the ping.
-                handshakeTimer.Start();
+                // Not restarted if AutoHandshake was switched off during the ping.
+                if (autoHandshake)
+                    handshakeTimer.Start();
             }
 
             System.Diagnostics.Debug.WriteLine("OneProtocolDevice.HandshakeTimerElapsed finished");
@@ -467,8 +472,7 @@ namespace ONE.OneProtocol
 
             // Walks descriptor indexes until the device answers with an unexpected response, and
             // INVALID_INDEX is reported as the expected end. A failure after the first ACK
-            // continues with the next index without draining the rest of the reply, which can
-            // leave unread bytes in the stream.
+            // continues with the next index, which first drains what is left of the reply.
             for (int index = 0; true; index++)
             {
                 TraceMessagePrivate(string.Format("Test Command Read Descriptor {0}...", index));
@@ -476,6 +480,7 @@ namespace ONE.OneProtocol
                 // READ DESCRIPTOR COMMAND
                 try
                 {
+                    ClearRXBuffer();
                     SendCommand(Commands.READ_DESC, index);
                     CheckResponse();
                 }
@@ -643,9 +648,10 @@ namespace ONE.OneProtocol
             // reading all values 
             foreach (Descriptor desc in Descriptors())
             {
-                // request one single descriptor
+                // request one single descriptor, after draining what a failed one left unread
                 try
                 {
+                    ClearRXBuffer();
                     SendCommand(Commands.READ_DATA, desc.Index);
                     CheckResponse();
                 }
@@ -658,6 +664,7 @@ namespace ONE.OneProtocol
                 }
 
                 int collindex = 0;
+                bool blockfailed = false;
 
                 foreach (BlockCollection coll in desc)
                 {
@@ -677,6 +684,7 @@ namespace ONE.OneProtocol
                             string msg = string.Format("Test command read data descriptor index:{0}, collection index:{1}, block index:{2} failed", desc.Index, collindex, blockindex);
 
                             TraceMessagePrivate(msg);
+                            blockfailed = true;
 
                             if (TestStopOnError == true)
                                 throw ex;
@@ -701,7 +709,8 @@ namespace ONE.OneProtocol
                     continue;
                 }
 
-                TraceMessagePrivate(string.Format("Test command read data {0} Ok.", desc.Index));
+                if (!blockfailed)
+                    TraceMessagePrivate(string.Format("Test command read data {0} Ok.", desc.Index));
             }
         }
         public void ValidateWriteData()

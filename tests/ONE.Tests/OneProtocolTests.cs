@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Text;
 
 using ONE.OneProtocol;
 using Xunit;
@@ -44,6 +46,17 @@ namespace ONE.Tests
             protocol.WriteData(desc);
 
             Assert.Equal(7, desc[0][0][0]);
+        }
+
+        [Fact]
+        public void ReadStringStopsAtMaximumAndEndOfDataIsATimeout()
+        {
+            OneProtocol.OneProtocol protocol = new OneProtocol.OneProtocol();
+            protocol.Stream = new MemoryStream(Encoding.ASCII.GetBytes("abcdef\0gh"));
+
+            Assert.Equal("abc", protocol.ReadString(3));
+            Assert.Equal("ef", protocol.ReadString());
+            Assert.Throws<TimeoutException>(() => protocol.ReadBytes(3));
         }
     }
 }

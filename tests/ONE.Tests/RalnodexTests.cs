@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Threading;
 
 using ONE.Belterix;
 using ONE.OneProtocol;
@@ -51,9 +53,30 @@ namespace ONE.Tests
 
             Assert.True(device.HandshakePing());
             Assert.True(device.HandshakePing());
+            device.Stream = null;
+            Assert.False(device.HandshakePing());
 
             Assert.Equal(1, initialized);
-            Assert.Equal(new List<bool> { true }, changes);
+            Assert.Equal(new List<bool> { true, false }, changes);
+        }
+
+        [Fact]
+        public void AutoHandshakeSwitchedOffDuringAPingStaysOff()
+        {
+            RalnodexProtocol device = new RalnodexProtocol();
+            device.Stream = new DeviceStandIn();
+            int pings = 0;
+            device.Trace += (type, message) => { if (message.EndsWith(": Comment: Ping")) pings++; };
+            ManualResetEvent changed = new ManualResetEvent(false);
+            device.HandshakeChanged += handshaked => { device.AutoHandshake = false; changed.Set(); };
+            device.HandshakeInterval = 10;
+
+            device.AutoHandshake = true;
+            Assert.True(changed.WaitOne(5000));
+            Thread.Sleep(200);
+
+            Assert.True(device.Handshaked);
+            Assert.Equal(1, pings);
         }
 
         [Fact]
@@ -66,6 +89,9 @@ namespace ONE.Tests
             device.ReadProtocolVersion(ref version);
 
             Assert.Equal(DeviceStandIn.ProtocolVersion, version);
+
+            device.Stream = new MemoryStream();
+            Assert.Throws<ProtocolTimeoutException>(() => device.ReadProtocolVersion(ref version));
         }
 
         [Fact]
@@ -148,6 +174,22 @@ namespace ONE.Tests
             Assert.Equal((UInt16)7, pair[1][0][0]);
             Assert.Equal((UInt16)8, pair[1][0][1]);
             Assert.Equal("seven", pair[1][1][0]);
+        }
+
+        [Fact]
+        public void IndexedReadOfAnExtraTimeoutDescriptorWaitsTheExtraTimeout()
+        {
+            OneProtocolDevice device = Filled(new DeviceStandIn.Entry("slow", "A slow value", Descriptor.AccessFlags.READ | Descriptor.AccessFlags.EXTRA_TIMEOUT, 1,
+                (byte)DescriptorBlock.DataTypes.UINT8, 1));
+            device.Stream.ReadTimeout = 300;
+            List<int> timeouts = new List<int>();
+            device.Trace += (type, message) => timeouts.Add(device.Stream.ReadTimeout);
+
+            device.ReadDataIndexed(device.FindDescriptorByName("slow"), 0);
+
+            Assert.NotEmpty(timeouts);
+            Assert.All(timeouts, timeout => Assert.Equal(device.ExtraTimeout, timeout));
+            Assert.Equal(300, device.Stream.ReadTimeout);
         }
 
         [Fact]
