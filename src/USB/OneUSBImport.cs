@@ -65,7 +65,7 @@ namespace ONE.USB
         /// <returns>成功则返回实际读取报告的长度,出错则返回-1,设备已经断开在此返回时出错</returns>
         [DllImport("one-usb.dll", CallingConvention = CallingConvention.Cdecl)]
         public static extern int usb_hid_device_read_report_blocking
-            (SafeFileHandle device_handle, ref byte[] buffer, int length);
+            (SafeFileHandle device_handle, [Out] byte[] buffer, int length);
 
         /// <summary>
         /// 关闭一个已经成功打开的USB HID设备

@@ -140,7 +140,11 @@ namespace ONE.USB
                 // for this handle. With 512, reports pile up between reads, and the oldest are
                 // dropped once the ring is full.
                 if (!is_ok)
+                {
+                    // The caller never gets this object, so the handle is released here.
+                    baseStream.Dispose();
                     throw new IOException("Unable to set HID host input buffer size");
+                }
             }
             else
                 throw new FileNotFoundException(
