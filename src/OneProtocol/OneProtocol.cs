@@ -204,7 +204,7 @@ namespace ONE.OneProtocol
                 {
                     int b = this.Stream.ReadByte();
                     if (b == -1)
-                        throw new TimeoutException(string.Format("OneProtocol.ReadBytes(): Stream.ReadByte returned -1"));
+                        throw new TimeoutException("OneProtocol.ReadBytes(): Stream.ReadByte returned -1");
                     result[i] = Convert.ToByte(b);
                 }
             }
@@ -314,8 +314,7 @@ namespace ONE.OneProtocol
         protected virtual void SendCommand(OneProtocol.Commands command, params int[] indexs)
         {
             List<byte> bytes = new List<byte>();
-            byte cmd = Convert.ToByte(command);
-            bytes.Add(cmd);
+            bytes.Add(Convert.ToByte(command));
             foreach (int index in indexs)
             {
                 bytes.Add((byte)index);
@@ -332,12 +331,11 @@ namespace ONE.OneProtocol
         {
             try
             {
-                int resp = this.ReadByte();
-                this.Response = (OneProtocol.Responses)resp;
+                this.Response = (OneProtocol.Responses)this.ReadByte();
             }
             catch (TimeoutException ex)
             {
-                throw new ProtocolTimeoutException(string.Format("Timeout occurred while reading ACK from MCU.")) ;
+                throw new ProtocolTimeoutException("Timeout occurred while reading ACK from MCU.") ;
             }
             if (this.Response != Responses.ACK)
                 throw new ResponseOutOfExpectException(string.Format("Response error, should have been ACK, was: {0}", Response));
@@ -447,12 +445,12 @@ namespace ONE.OneProtocol
 
                 try  
                 {
-                    protocolVersion = (byte)this.ReadByte();
+                    protocolVersion = this.ReadByte();
                     
                 }
                 catch (TimeoutException ex)
                 {
-                    string errorinfo=string.Format("Call Method ReadProtocolVersion throw TimeoutException.");
+                    string errorinfo="Call Method ReadProtocolVersion throw TimeoutException.";
                     throw new ProtocolTimeoutException(errorinfo);
                 }
 
@@ -516,7 +514,7 @@ namespace ONE.OneProtocol
                                // Taken before Add, so BlockIndex is the block's 0-based position
                                // within its collection.
                                block.BlockIndex = collection.Count;
-                               collection.Add((DescriptorBlock)block);
+                               collection.Add(block);
                            }
                           else
                           {
@@ -625,11 +623,7 @@ namespace ONE.OneProtocol
                     BlockCollection collection = descriptor[dataIndex];
                     List<byte> buffer = collection.ToByteArray();
 
-                    byte[] bufArray = null;
-                    bufArray = new byte[buffer.Count];
-                    buffer.CopyTo(bufArray);
-
-                    WriteBytes(bufArray);
+                    WriteBytes(buffer.ToArray());
                     CheckResponse();
                 }
                 catch (TimeoutException ex)
@@ -722,12 +716,8 @@ namespace ONE.OneProtocol
                 {
                     this.SendCommand(OneProtocol.Commands.WRITE, descriptor.Index);
                     CheckResponse();
-                    
-                    byte[] bufArray = null;
-                    bufArray = new byte[buffer.Count];
-                    buffer.CopyTo(bufArray);
 
-                    this.WriteBytes(bufArray);
+                    this.WriteBytes(buffer.ToArray());
                     CheckResponse();
                 }
                 catch (TimeoutException ex)

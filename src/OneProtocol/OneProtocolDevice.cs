@@ -444,7 +444,6 @@ namespace ONE.OneProtocol
 
         public void ValidateReadDescriptor()
         {
-            ResponseOutOfExpectException e;
             TraceMessagePrivate("Test Command Read Descriptor...");
 
 
@@ -461,9 +460,8 @@ namespace ONE.OneProtocol
             }
             catch (ResponseOutOfExpectException rex)
             {
-                e = rex;
                 if (Response != Responses.TIMEOUT && TestStopOnError == true)
-                    throw e;
+                    throw rex;
             }
             catch
             {
@@ -754,19 +752,14 @@ namespace ONE.OneProtocol
             // send command to write all values of all descriptors
             foreach (Descriptor desc in Descriptors())
             {
-                // byteslen is computed but not used.
-                int byteslen = desc.GetDataLength();
                 // Unlike the probes above, failures in this loop are not caught and always
                 // propagate regardless of TestStopOnError.
                 SendCommand(Commands.WRITE, desc.Index);
                 CheckResponse();
                 
                 List<byte> bytelist = desc.ToByteArray();
-                byte[] bytearray = null;
-                bytearray = new byte[bytelist.Count];
-                bytelist.CopyTo(bytearray);
                 
-                WriteBytes(bytearray);
+                WriteBytes(bytelist.ToArray());
                 CheckResponse();
             }
         }

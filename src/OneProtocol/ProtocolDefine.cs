@@ -347,9 +347,7 @@ namespace ONE.OneProtocol
             }
             else
             {
-                byte[] data = new byte[bytesource.Length];
-                System.Array.Copy(bytesource, data, bytesource.Length);
-                bytelist.AddRange(data);
+                bytelist.AddRange(bytesource);
             }
 
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Diagnostics;
 
 namespace ONE.USB
 {
@@ -146,8 +145,6 @@ namespace ONE.USB
                 if (rxQueue.Count < count)
                 {
                     // Start timing
-                    Stopwatch timer = new Stopwatch();
-                    timer.Start();
                     DateTime startTime = DateTime.Now;
                     DateTime stopTime = startTime.AddMilliseconds(ReadTimeout);
 
@@ -190,7 +187,6 @@ namespace ONE.USB
 
                     }
                     while ((rxQueue.Count < count) && (DateTime.Now.CompareTo(stopTime) <= 0));
-                    timer.Stop();
                 }
 
                 // Dequeue only available bytes

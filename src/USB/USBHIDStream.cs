@@ -217,7 +217,7 @@ namespace ONE.USB
                     break;
 
                 index = index + 1;
-            };
+            }
 
             return devices.ToArray();
         }
