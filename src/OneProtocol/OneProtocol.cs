@@ -311,11 +311,11 @@ namespace ONE.OneProtocol
         /// Request frame is the command byte followed by each index cast to a byte. Indexes above
         /// 255 keep only the low byte, for example 300 is sent as 44.
         /// </summary>
-        protected virtual void SendCommand(OneProtocol.Commands command, params int[] indexs)
+        protected virtual void SendCommand(OneProtocol.Commands command, params int[] indexes)
         {
             List<byte> bytes = new List<byte>();
             bytes.Add(Convert.ToByte(command));
-            foreach (int index in indexs)
+            foreach (int index in indexes)
             {
                 bytes.Add((byte)index);
             }

@@ -374,7 +374,7 @@ namespace ONE.OneProtocol
         /// </summary>
         protected virtual void HandshakeTimerElapsed(object sender, EventArgs e)
         {
-            System.Diagnostics.Debug.WriteLine("ONEProcolDevice.HandshakeTimerElapsed entered");
+            System.Diagnostics.Debug.WriteLine("OneProtocolDevice.HandshakeTimerElapsed entered");
 
             try
             {
@@ -382,7 +382,7 @@ namespace ONE.OneProtocol
             }
             catch (IOException)
             {
-                System.Diagnostics.Debug.WriteLine("ONEProcolDevice.HandshakeTimerElapsed exception");
+                System.Diagnostics.Debug.WriteLine("OneProtocolDevice.HandshakeTimerElapsed exception");
             }
             finally
             {

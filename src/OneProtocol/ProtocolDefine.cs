@@ -567,9 +567,9 @@ namespace ONE.OneProtocol
         public int GetDataLength()
         {
             int total = 0;
-            foreach (BlockCollection blocok in this)
+            foreach (BlockCollection collection in this)
             {
-                total += blocok.DataLength;
+                total += collection.DataLength;
             }
 
             return total;

@@ -37,11 +37,11 @@ namespace ONE.USB
         /// <summary>
         /// 获取一个USB HID设备的信息,并保存在USBHIDDeviceInfo结构体中
         /// </summary>
-        /// <param name="deviceIindex">設備指數，範圍[0,15]</param>
+        /// <param name="deviceIndex">設備指數，範圍[0,15]</param>
         /// <param name="DeviceInfo">設備的(VID,PID,Version)信息結構體</param>
         /// <returns>操作是否成功</returns>
         [DllImport("one-usb.dll", CallingConvention = CallingConvention.Cdecl)]
-        public static extern int usb_hid_device_get_info(int deviceIindex, ref USBHIDDeviceInfo DeviceInfo);
+        public static extern int usb_hid_device_get_info(int deviceIndex, ref USBHIDDeviceInfo DeviceInfo);
 
 
         /// <summary>

@@ -190,20 +190,20 @@ namespace ONE.USB
                 }
 
                 // Dequeue only available bytes
-                int i2;
+                int bytesRead;
                 // Returns fewer than count bytes, possibly 0, when the deadline passes first.
                 // Surplus bytes stay queued for the next call.
-                for (i2 = 0; i2 < count; i2++)
+                for (bytesRead = 0; bytesRead < count; bytesRead++)
                 {
                     // Check for end of queue
                     if (rxQueue.Count == 0) break;
 
                     // Transfer to buffer
-                    buffer[offset + i2] = rxQueue.Dequeue();
+                    buffer[offset + bytesRead] = rxQueue.Dequeue();
                 }
 
                 // Number of bytes read into buffer
-                return i2;
+                return bytesRead;
             }
         }
 
